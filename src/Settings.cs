@@ -419,7 +419,7 @@ internal sealed class SettingsForm : Form
         resolutionBox.Visible = custom;
 
         // Without the resolution row, the following rows move up to where it would have been.
-        int row = custom ? 52 : 18;
+        int row = 52;
 
         if (custom)
         {
@@ -436,7 +436,7 @@ internal sealed class SettingsForm : Form
         resetButton.Top = row + 70;
         note.Top = row + 104;
         // The window height follows the last row, so hiding the resolution row shrinks the dialog
-        // by 68 pixels.
+        // by 34 pixels.
         ClientSize = new Size(360, row + 128);
     }
 
