@@ -13,7 +13,7 @@ public sealed class ProgramTests : IDisposable
         if (Directory.Exists(dir)) Directory.Delete(dir, true);
     }
 
-    internal static int RunProgram(string arguments, string displayModes)
+    private static int RunProgram(string arguments, string displayModes)
     {
         string exe = typeof(ScreenSettings).Assembly.Location;
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };

@@ -48,7 +48,7 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
-    public void ListKeepsOneEntryASizeSortsByHeightToAndFallsBackToTheScreen()
+    public void ListKeepsOneEntryASizeSortsByHeightTooAndFallsBackToTheScreen()
     {
         Environment.SetEnvironmentVariable("DISPLAY_MODES", "1600x900 1600x1200x32 1600x900x32");
         Assert.Equal(new[] { "1600 x 1200", "1600 x 900" }, Array.ConvertAll(DisplayModes.List(), m => m.ToString()));
