@@ -126,12 +126,11 @@ static int same_name(const char *start, const char *end, const char *name)
 }
 
 /* Looks for key in section, both matched case-insensitively. Found: returns 1 with the line's
-   start, the end of its text (before the line break) and its trimmed value. Not found: returns 0
+   start and its trimmed value, which ends where the line's text does. Not found: returns 0
    with *after at the end of the section's last non-blank line, or NULL when there is no such
    section. */
 static int find_key(char *text, size_t length, const char *section, const char *key,
-                    char **line, char **line_end, const char **value, const char **value_end,
-                    char **after)
+                    char **line, const char **value, const char **value_end, char **after)
 {
     char *p = text, *end = text + length;
     int inside = 0;
@@ -153,7 +152,6 @@ static int find_key(char *text, size_t length, const char *section, const char *
 
             if (equals && same_name(start, equals, key)) {
                 *line = p;
-                *line_end = (char *)stop;
                 *value = equals + 1;
                 *value_end = stop;
                 trim(value, value_end);
@@ -175,11 +173,11 @@ uint32_t GetPrivateProfileStringW(const utf16 *section, const utf16 *key, const 
     char *path = to_utf8(file), *section8 = to_utf8(section), *key8 = to_utf8(key);
     size_t length = 0;
     char *text = read_file(path, &length);
-    char *line, *line_end, *after;
+    char *line, *after;
     const char *value, *value_end;
     uint32_t count;
 
-    if (text && find_key(text, length, section8, key8, &line, &line_end, &value, &value_end, &after)) {
+    if (text && find_key(text, length, section8, key8, &line, &value, &value_end, &after)) {
         count = to_utf16(value, value_end - value, result, size);
     } else {
         static const utf16 empty[1] = { 0 };
@@ -205,7 +203,7 @@ int WritePrivateProfileStringW(const utf16 *section, const utf16 *key, const utf
     char *value8 = to_utf8(value);
     size_t length = 0;
     char *text = read_file(path, &length);
-    char *line, *line_end, *after, *insert;
+    char *line, *after, *insert;
     const char *old_value, *old_value_end;
     int ok = 0;
 
@@ -215,9 +213,9 @@ int WritePrivateProfileStringW(const utf16 *section, const utf16 *key, const utf
     char *added = malloc(strlen(section8) + strlen(key8) + strlen(value8) + 16);
     char *cut_start, *cut_end;
 
-    if (find_key(text, length, section8, key8, &line, &line_end, &old_value, &old_value_end, &after)) {
+    if (find_key(text, length, section8, key8, &line, &old_value, &old_value_end, &after)) {
         cut_start = line;
-        cut_end = line_end;
+        cut_end = (char *)old_value_end;
         sprintf(added, "%s=%s", key8, value8);
     } else {
         cut_start = cut_end = after ? after : text + length;
