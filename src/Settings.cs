@@ -14,7 +14,7 @@ internal static class UiText
     /// </summary>
     private static readonly bool Turkish =
         System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
-            .Equals("tr", System.StringComparison.OrdinalIgnoreCase);
+            .Equals("tr", StringComparison.OrdinalIgnoreCase);
 
     public static string Get(string english, string turkish)
     {
@@ -550,7 +550,7 @@ internal static class Program
 
         // Exit codes 2 to 5 tell which step failed: the read-back values, kept sections, the
         // FullScreen flag, and FPS in config.ini.
-        if (mode != 1 || width != 1600 || height != 900 || fps != 120 || hp != true)
+        if (mode != 1 || width != 1600 || height != 900 || fps != 120 || !hp)
         {
             return 2;
         }
